@@ -106,9 +106,11 @@ static class LobbyUi
         if (updated != text) ui.LobbyTitle.text = updated;
     }
 
-    public static int Capacity(LobbyInterface ui)
+    public static int Capacity(LobbyInterface ui) => Capacity(ui.Lobby);
+
+    public static int Capacity(Lobby? lobby)
     {
-        var service = ui.Lobby?._lobbyService?.TryCast<SteamLobbyService>();
+        var service = lobby?._lobbyService?.TryCast<SteamLobbyService>();
         if (service == null || !service.IsInLobby) return 0;
         return SteamMatchmaking.GetLobbyMemberLimit(service._lobbySteamID);
     }

@@ -141,6 +141,28 @@ internal static class DealSync
     }
 
     /// <summary>
+    /// Every member's protocol message, the host's own echo included. The host answers
+    /// "deal-refresh" from another member with a forced resend of every customer to that member;
+    /// a client keeps the owner's "deal|target|customerId|contract or -|1 or 0" snapshots addressed
+    /// to everyone (0) or to itself for Apply. Anything else, or a message cut short, is ignored.
+    /// </summary>
+    public static void Receive(SteamLobbyService service, ulong sender, string command)
+    {
+        ulong self = SteamUser.GetSteamID().m_SteamID;
+        if (service.IsHost)
+        {
+            if (command == "deal-refresh" && sender != self)
+                foreach (var customer in Customers()) Queue(customer, sender, true);
+            return;
+        }
+        var parts = command.Split('|');
+        if (parts.Length != 5 || parts[0] != "deal" || sender != SteamMatchmaking.GetLobbyOwner(service._lobbySteamID).m_SteamID) return;
+        if (parts[1] != "0" && parts[1] != self.ToString()) return;
+        // "-" means no active contract; Apply then only syncs readiness.
+        incoming[parts[2]] = (parts[3] == "-" ? "" : parts[3], parts[4] == "1");
+    }
+
+    /// <summary>
     /// If the local contract link differs from the host's GUID, this relinks to an active quest
     /// with that GUID owned by this customer's network object. With no such quest it changes
     /// nothing and is retried on the next poll. An empty contract string skips relinking and only
