@@ -85,7 +85,7 @@ namespace Il2CppFishNet.Transporting
     public enum IPAddressType { IPv4, IPv6 }
 
     public struct ClientConnectionStateArgs { public LocalConnectionState ConnectionState; }
-    public struct RemoteConnectionStateArgs { public RemoteConnectionState ConnectionState; public int ConnectionId; }
+    public struct RemoteConnectionStateArgs { public RemoteConnectionState ConnectionState; }
 
     public abstract class Transport : MonoBehaviour { }
 }

@@ -163,7 +163,6 @@ public static class SteamMatchmaking
 {
     public static CSteamID CreateLobby(ELobbyType type, int cMaxMembers) => SteamAPI.Local.CreateLobby(cMaxMembers);
     public static bool JoinLobby(CSteamID lobby) => SteamAPI.Local.Join(lobby);
-    public static void LeaveLobby(CSteamID lobby) => SteamAPI.Local.Leave(lobby);
     public static int GetLobbyMemberLimit(CSteamID lobby) => SteamPeer.Of(lobby)?.Limit ?? 0;
     public static bool SetLobbyMemberLimit(CSteamID lobby, int cMaxMembers) => SteamAPI.Local.SetLimit(lobby, cMaxMembers);
     public static string GetLobbyData(CSteamID lobby, string key) => SteamPeer.Of(lobby)?.Data.GetValueOrDefault(key) ?? "";
