@@ -84,12 +84,21 @@ public static class Host
     }
 
     /// <summary>
-    /// As the game's Host button: a lobby with the game's own 4 slots, then a loaded game.
+    /// As the game's Host button: a lobby with the game's own 4 slots.
     /// </summary>
-    public static SteamLobbyService HostGame(Lobby lobby)
+    public static SteamLobbyService HostLobby(Lobby lobby)
     {
         lobby._lobbyService.CreateLobby(4);
         Frame();
+        return lobby._lobbyService;
+    }
+
+    /// <summary>
+    /// A hosted lobby, then a loaded game.
+    /// </summary>
+    public static SteamLobbyService HostGame(Lobby lobby)
+    {
+        HostLobby(lobby);
         LoadManager.Instance.StartGame("SaveGame_1");
         Run(2f);
         return lobby._lobbyService;

@@ -1,7 +1,4 @@
 using System.Linq;
-using Il2CppFishNet;
-using Il2CppFishNet.Transporting.Multipass;
-using Il2CppFishySteamworks;
 using Il2CppScheduleOne.UI;
 using Il2CppSteamworks;
 using Il2CppTMPro;
@@ -50,7 +47,7 @@ public class LobbyTests : World
     [Fact]
     public void Transport_and_socket_take_the_configured_limit()
     {
-        var steam = InstanceFinder.TransportManager.Transport.TryCast<Multipass>().GetTransport<FishySteamworks>();
+        var steam = SteamTransport;
         steam.SetMaximumClients(4);
         steam.Server.StartConnection("host", 7770, 4, true);
         Assert.Equal(8, steam.MaximumClients);
@@ -70,9 +67,9 @@ public class LobbyTests : World
         Host.Frame();
         ui.UpdatePlayers();
         Assert.Equal(4, ui.PlayerSlots.Count(slot => slot.gameObject.activeSelf));
-        var grid = ui.PlayerSlots[0].parent;
-        Assert.Equal(8, grid.childCount);
-        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 4), (grid.GetComponent<GridLayoutGroup>().constraint, grid.GetComponent<GridLayoutGroup>().constraintCount));
+        var grid = ui.PlayerSlots[0].parent.GetComponent<GridLayoutGroup>();
+        Assert.Equal(8, grid.transform.childCount);
+        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 4), (grid.constraint, grid.constraintCount));
     }
 
     [Fact]
@@ -102,8 +99,7 @@ public class LobbyTests : World
         var ui = Screen();
         ui.UpdateUI();
         Assert.True(ui.InviteButton.gameObject.activeSelf && ui.InviteButton.interactable);
-        for (ulong i = 4; i <= 7; i++) new SteamPeer(Host.FriendId + i).Join(Service._lobbySteamID);
-        Host.Frame();
+        AddMembers(4, 4);
         ui.UpdateUI();
         Assert.False(ui.InviteButton.gameObject.activeSelf || ui.InviteButton.interactable);
     }

@@ -1,8 +1,6 @@
 using System.Linq;
 using Il2CppFishNet;
 using Il2CppFishNet.Transporting;
-using Il2CppFishNet.Transporting.Multipass;
-using Il2CppFishySteamworks;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
@@ -21,7 +19,7 @@ public class SessionTests : World
     public void Host_installs_the_authenticator_once_and_starts_the_listener_5_seconds_apart()
     {
         Host.HostGame(lobby);
-        var steam = InstanceFinder.TransportManager.Transport.TryCast<Multipass>().GetTransport<FishySteamworks>();
+        var steam = SteamTransport;
         Assert.IsType<FishNetSteamAuthenticator>(InstanceFinder.ServerManager.Authenticator);
         Assert.Equal((LocalConnectionState.Started, Host.LocalId.ToString(), 8), (steam.Server.State, steam.ServerBindAddress, steam.Server.MaximumClients));
         steam.Server.State = LocalConnectionState.Stopped;

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Il2CppFishNet;
 using Il2CppFishNet.Object;
+using Il2CppFishNet.Transporting.Multipass;
+using Il2CppFishySteamworks;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Messaging;
 using Il2CppScheduleOne.Networking;
@@ -55,12 +58,20 @@ public abstract class World : IDisposable
     /// <summary>A lobby hosted from the game's Host button, before any game is loaded.</summary>
     protected CSteamID HostLobby(int others = 0)
     {
-        Service.CreateLobby(4);
-        Host.Frame();
-        for (ulong i = 1; i <= (ulong)others; i++) new SteamPeer(Host.FriendId + i).Join(Service._lobbySteamID);
-        Host.Frame();
+        Host.HostLobby(lobby);
+        AddMembers(1, others);
         return Service._lobbySteamID;
     }
+
+    /// <summary>Other players join this lobby, numbered from the friend's ID on.</summary>
+    protected void AddMembers(int first, int count)
+    {
+        for (int i = first; i < first + count; i++) new SteamPeer(Host.FriendId + (ulong)i).Join(Service._lobbySteamID);
+        Host.Frame();
+    }
+
+    protected static FishySteamworks SteamTransport =>
+        InstanceFinder.TransportManager.Transport.TryCast<Multipass>().GetTransport<FishySteamworks>();
 
     /// <summary>This player in the friend's lobby, as after accepting an invite.</summary>
     protected CSteamID JoinFriend(int limit = 8)
