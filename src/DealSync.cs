@@ -254,7 +254,7 @@ internal static class DealDiagnostics
     private static readonly System.Collections.Generic.Dictionary<nint, float> reported = [];
 
     public static string State(Customer customer)
-        => $"customer={customer.NPC?.BakedGUID}, contract={(customer.CurrentContract as Quest)?.GUID}, " +
+        => $"customer={customer.NPC?.BakedGUID}, contract={customer.CurrentContract?.GUID}, " +
            $"awaitingDelivery={customer.IsAwaitingDelivery}, offered={customer.OfferedContractInfo is not null}, " +
            $"clientInitialized={customer.IsClientInitialized}, serverInitialized={customer.IsServerInitialized}, " +
            $"time={NetworkSingleton<TimeManager>.Instance?.CurrentTime}";

@@ -34,7 +34,7 @@ internal static class HostSession
         {
             var existing = server.gameObject.GetComponent<FishNetSteamAuthenticator>();
             var replacement = existing != null ? existing : server.gameObject.AddComponent<FishNetSteamAuthenticator>();
-            server.Authenticator = replacement.TryCast<Il2CppFishNet.Authenticating.Authenticator>();
+            server.Authenticator = replacement;
             ModLog.Msg("Installed native Steam authenticator for active host.");
         }
 

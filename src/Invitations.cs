@@ -80,7 +80,7 @@ static class PauseInvites
         invite.AddComponent<RectTransform>().SetParent(menu.Container, false);
         var button = invite.AddComponent<Button>();
         label = invite.AddComponent<TextMeshProUGUI>();
-        button.onClick.AddListener((UnityEngine.Events.UnityAction)new System.Action(OpenInviteDialog));
+        button.onClick.AddListener(new System.Action(OpenInviteDialog));
     }
 
     /// <summary>
