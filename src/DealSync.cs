@@ -186,8 +186,7 @@ internal static class DealSync
                 foreach (var quest in Quest.ActiveQuests)
                 {
                     if (quest is null) continue;
-                    var questId = quest.GUID;
-                    if (!string.Equals(questId.ToString(), value.Contract, System.StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!string.Equals(quest.GUID.ToString(), value.Contract, System.StringComparison.OrdinalIgnoreCase)) continue;
                     var candidate = quest.TryCast<Contract>();
                     if (candidate?.Customer is not null && customer.NetworkObject is not null && candidate.Customer.Pointer == customer.NetworkObject.Pointer)
                         match = candidate;
