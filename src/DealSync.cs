@@ -261,11 +261,11 @@ internal static class DealDiagnostics
     public static void Gate(Customer customer, string gate)
     {
         if (!ModLog.Enabled) return;
-        if (reported.TryGetValue(customer.Pointer, out var lastReport) && UnityEngine.Time.realtimeSinceStartup - lastReport < 10f) return;
+        if (reported.TryGetValue(customer.Pointer, out var lastReport) && Time.realtimeSinceStartup - lastReport < 10f) return;
         // Clearing above 256 entries bounds memory. Afterwards every customer may log again at
         // once.
         if (reported.Count > 256) reported.Clear();
-        reported[customer.Pointer] = UnityEngine.Time.realtimeSinceStartup;
+        reported[customer.Pointer] = Time.realtimeSinceStartup;
         ModLog.Msg($"Deal dialogue gate: {gate}; {State(customer)}.");
     }
 }
@@ -290,14 +290,14 @@ internal static class TraceDealFlow
     private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
     {
         // RpcLogic methods are matched by name prefix, so any numeric suffix is accepted.
-        foreach (var method in HarmonyLib.AccessTools.GetDeclaredMethods(typeof(Customer)))
+        foreach (var method in AccessTools.GetDeclaredMethods(typeof(Customer)))
             if (method.Name is "AcceptContractClicked" or "ContractAccepted" or "SendCounteroffer" or "ProcessHandover" ||
                 method.Name.StartsWith("RpcLogic___ProcessCounterOfferServerSide_", System.StringComparison.Ordinal) ||
                 method.Name.StartsWith("RpcLogic___ProcessHandoverServerSide_", System.StringComparison.Ordinal) ||
                 method.Name.StartsWith("RpcLogic___ProcessHandoverClient_", System.StringComparison.Ordinal) ||
                 method.Name.StartsWith("RpcLogic___ReceiveCustomerData_", System.StringComparison.Ordinal))
                 yield return method;
-        foreach (var method in HarmonyLib.AccessTools.GetDeclaredMethods(typeof(QuestManager)))
+        foreach (var method in AccessTools.GetDeclaredMethods(typeof(QuestManager)))
             if (method.Name.StartsWith("RpcLogic___CreateContract_Networked_", System.StringComparison.Ordinal))
                 yield return method;
     }

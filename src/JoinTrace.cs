@@ -5,7 +5,6 @@ using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Platform;
 using Il2CppSteamworks;
-using AccessTools = HarmonyLib.AccessTools;
 
 namespace ScheduleIPlayerLimit;
 
