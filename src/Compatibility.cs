@@ -32,20 +32,20 @@ static class VerifySteamCapacity
     {
         if (!__instance.IsInLobby) return;
         var id = __instance._lobbySteamID;
-        int before = SteamMatchmaking.GetLobbyMemberLimit(id);
+        int capacity = SteamMatchmaking.GetLobbyMemberLimit(id);
         bool host = __instance.IsHost;
-        ModLog.Msg($"[PlayerLimit] Lobby {__instance._lobbyID}: capacity before enforcement={before}, local owner={host}.");
+        ModLog.Msg($"[PlayerLimit] Lobby {__instance._lobbyID}: capacity before enforcement={capacity}, local owner={host}.");
         if (!host) return;
-        if (before != Mod.Limit)
+        if (capacity != Mod.Limit)
         {
             bool changed = SteamMatchmaking.SetLobbyMemberLimit(id, Mod.Limit);
             ModLog.Msg($"[PlayerLimit] Lobby {__instance._lobbyID}: SetLobbyMemberLimit({Mod.Limit}) returned {changed}.");
             // Re-read so that the report and the warning below reflect what Steam holds, not what
             // was requested.
-            before = SteamMatchmaking.GetLobbyMemberLimit(id);
+            capacity = SteamMatchmaking.GetLobbyMemberLimit(id);
         }
-        ModLog.Msg($"[PlayerLimit] Lobby {__instance._lobbyID}: Steam reports lobby capacity: {before}.");
-        if (before != Mod.Limit) ModLog.Warning($"[PlayerLimit] Requested {Mod.Limit} slots but Steam reports {before}.");
+        ModLog.Msg($"[PlayerLimit] Lobby {__instance._lobbyID}: Steam reports lobby capacity: {capacity}.");
+        if (capacity != Mod.Limit) ModLog.Warning($"[PlayerLimit] Requested {Mod.Limit} slots but Steam reports {capacity}.");
     }
 }
 

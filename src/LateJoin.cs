@@ -118,17 +118,17 @@ static class LateJoin
             // The wait ends when the player leaves, moves to another lobby, or becomes the owner.
             while (service.IsInLobby && service._lobbyID == id && !service.IsHost)
             {
-                var state = Singleton<LoadManager>.Instance;
+                var load = Singleton<LoadManager>.Instance;
                 // Once the native loader has started (loaded, or loading with a status other than
                 // None), this fallback steps aside so that only one join runs.
-                if (state != null && (state.IsGameLoaded || (state.IsLoading && state.LoadStatus != LoadManager.ELoadStatus.None)))
+                if (load != null && (load.IsGameLoaded || (load.IsLoading && load.LoadStatus != LoadManager.ELoadStatus.None)))
                 {
-                    ModLog.Msg($"[PlayerLimit] Client fallback defers to native loader: loaded={state.IsGameLoaded}, loading={state.IsLoading}, status={state.LoadStatus}.");
+                    ModLog.Msg($"[PlayerLimit] Client fallback defers to native loader: loaded={load.IsGameLoaded}, loading={load.IsLoading}, status={load.LoadStatus}.");
                     yield break;
                 }
                 // Needs a LoadManager, the "true" flag and a non-blank connection identifier. If
                 // any is missing, it checks again on the next frame.
-                if (state != null && service.GetLobbyData("ready") == "true")
+                if (load != null && service.GetLobbyData("ready") == "true")
                 {
                     string connection = service.GetSessionConnectionIdentifier();
                     if (!string.IsNullOrWhiteSpace(connection))
